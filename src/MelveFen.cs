@@ -213,6 +213,7 @@ namespace RENVATIX
                         frmErrorBox.ShowDialog(owner, ErrorNums.FtpUploadFailedFtpLoginSettings, owner.Text, CommonTranslations.FtpLoginError, Exception);
                     }
                     return false;
+                case TestResults.ProxyAuthRequired:
                 case TestResults.Failure:
                     if (owner != null)
                     {

@@ -118,16 +118,16 @@ namespace RENVATIX
             if (AbortActualFunktion != null) AbortActualFunktion();
         }
 
-        public MekmSplitStream GetUploadSplitStream(string FtpFilename, int SplitSizeMB)
+        public LannezoSplitStream GetUploadSplitStream(string FtpFilename, int SplitSizeMB)
         {
             // The cast comes before multiplying, so sizes of 2048 MB and above do not overflow
             // int. For example, 100 MB gives 104857600 bytes per part.
-            return new MekmSplitStream(client, FtpFilename, FtpFilename, (long)SplitSizeMB * 1024 * 1024);
+            return new LannezoSplitStream(client, FtpFilename, FtpFilename, (long)SplitSizeMB * 1024 * 1024);
         }
 
-        public MekmUnSplitStream GetDownloadUnSplitStream(string FtpDir, string FtpFilename)
+        public LannezoUnSplitStream GetDownloadUnSplitStream(string FtpDir, string FtpFilename)
         {
-            return new MekmUnSplitStream(this, FtpDir, FtpFilename);
+            return new LannezoUnSplitStream(this, FtpDir, FtpFilename);
         }
 
         // realtime zip and upload
@@ -143,7 +143,7 @@ namespace RENVATIX
             abortUploadAndZipFileAsync = false;
             AbortActualFunktion = new AbortDelegate(AbortUploadAndZipFileAsync);
             byte[] buffer = new byte[262144];
-            using (Stream stream = new MekmSplitStream(client, FtpFilename, FtpFilename, MaxZipSplitSizeMb * 1024L * 1024L))
+            using (LannezoSplitStream stream = new LannezoSplitStream(client, FtpFilename, FtpFilename, MaxZipSplitSizeMb * 1024L * 1024L))
             using (ZipOutputStream s = new ZipOutputStream(stream))
             {
                 // Closing the zip stream must not close the split stream. The outer using disposes
@@ -177,6 +177,7 @@ namespace RENVATIX
                 }
                 s.Finish();
                 s.Close();
+                if (!abortUploadAndZipFileAsync) stream.Commit();
             }
             return !abortUploadAndZipFileAsync;
         }
