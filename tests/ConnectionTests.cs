@@ -176,12 +176,12 @@ namespace RENVATIX.Tests
                 {
                     Assert.Equal(data.Length, stream.Length);
                     Assert.Equal(data, Read(stream, data.Length));
-                    stream.Position = 99990;
-                    Assert.Equal(data.Skip(99990).Take(60020).ToArray(), Read(stream, 60020));
-                    stream.Position = 100000;
-                    Assert.Equal(data.Skip(100000).Take(10).ToArray(), Read(stream, 10));
-                    stream.Position = 0;
-                    Assert.Equal(data.Take(10).ToArray(), Read(stream, 10));
+                    // Across two boundaries, at a boundary, inside the last part, and back to the start.
+                    foreach (int[] seek in new[] { new[] { 99990, 60020 }, new[] { 100000, 10 }, new[] { 160005, 10 }, new[] { 0, 10 } })
+                    {
+                        stream.Position = seek[0];
+                        Assert.Equal(data.Skip(seek[0]).Take(seek[1]).ToArray(), Read(stream, seek[1]));
+                    }
                 }
             }
         }
@@ -219,7 +219,7 @@ namespace RENVATIX.Tests
         }
 
         [Fact]
-        public async Task DeleteToContentSizeAsyncDeletesOldestBackupsUntilTheSizeFits()
+        public async Task DeleteToContentSizeAsyncDeletesBackupsInOrderButKeepsTheLastAndOne()
         {
             using (Service server = Service.Ftp())
             using (MelveFenConnection connection = server.Connect())
@@ -228,22 +228,12 @@ namespace RENVATIX.Tests
                 server.Put("sub/other.txt", 500);
                 Assert.Equal(100, await connection.DeleteToContentSizeAsync("c.mekmdb", 700, false));
                 Assert.Equal(new[] { "b.mekmdb", "c.mekmdb", "sub" }, server.Names(""));
-            }
-        }
-
-        [Fact]
-        public async Task DeleteToContentSizeAsyncKeepsTheLastBackupAndOneFile()
-        {
-            using (Service server = Service.Ftp())
-            using (MelveFenConnection connection = server.Connect())
-            {
-                foreach (string name in new[] { "a.mekmdb", "b.mekmdb", "c.mekmdb" }) server.Put(name, 100);
-                server.Put("other.txt", 500);
-                Assert.Equal(200, await connection.DeleteToContentSizeAsync("a.mekmdb", 0, true));
-                Assert.Equal(new[] { "a.mekmdb", "other.txt" }, server.Names(""));
-                server.Put("b.mekmdb", 100);
-                Assert.Equal(100, await connection.DeleteToContentSizeAsync("none", 0, true));
-                Assert.Equal(new[] { "b.mekmdb", "other.txt" }, server.Names(""));
+                Assert.Equal(100, await connection.DeleteToContentSizeAsync("b.mekmdb", 0, true));
+                Assert.Equal(new[] { "b.mekmdb", "sub" }, server.Names(""));
+                server.Put("a.mekmdb", 100);
+                server.Put("c.mekmdb", 100);
+                Assert.Equal(200, await connection.DeleteToContentSizeAsync("none", 0, true));
+                Assert.Equal(new[] { "c.mekmdb", "sub" }, server.Names(""));
             }
         }
 
