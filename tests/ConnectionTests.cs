@@ -52,20 +52,19 @@ namespace RENVATIX.Tests
             using (Service server = Service.Ftp())
             using (MelveFenConnection connection = server.Connect())
             {
-                byte[] data = Service.Random(2 * MB + 100);
-                string file = server["../" + Path.GetFileName(server.Dir) + ".bin"];
-                File.WriteAllBytes(file, data);
+                byte[] data = server.Put("data.bin", 2 * MB + 100);
                 List<int> progress = new List<int>();
                 connection.Progress += (s, e) => progress.Add(e.Percentage);
-                Assert.True(await connection.UploadAndZipFileAsync("b.zip", file, "secret", 1));
-                File.Delete(file);
+                Assert.True(await connection.UploadAndZipFileAsync("b.zip", server["data.bin"], "secret", 1));
                 Assert.Equal(100, progress.Last());
                 Assert.Equal(new[] { "b.zip.001", "b.zip.002", "b.zip.003" }, server.Names("b.zip"));
                 using (ZipFile zip = new ZipFile(new MemoryStream(Concat(server.Names("b.zip").Select(n => File.ReadAllBytes(server["b.zip/" + n])).ToArray()))) { Password = "secret" })
-                using (Stream entry = zip.GetInputStream(zip.GetEntry(Path.GetFileName(file))))
+                using (Stream entry = zip.GetInputStream(zip.GetEntry("data.bin")))
+                using (MemoryStream unzipped = new MemoryStream())
                 {
-                    Assert.True(zip[0].AESKeySize == 256);
-                    Assert.Equal(data, Read(entry, data.Length));
+                    Assert.Equal(256, zip[0].AESKeySize);
+                    entry.CopyTo(unzipped);
+                    Assert.Equal(data, unzipped.ToArray());
                 }
             }
         }
@@ -76,11 +75,9 @@ namespace RENVATIX.Tests
             using (Service server = Service.Ftp())
             using (MelveFenConnection connection = server.Connect())
             {
-                string file = server["../" + Path.GetFileName(server.Dir) + ".bin"];
-                File.WriteAllBytes(file, Service.Random(MB));
+                server.Put("data.bin", MB);
                 connection.Progress += (s, e) => connection.Abort();
-                Assert.False(await connection.UploadAndZipFileAsync("a.zip", file, null, 1));
-                File.Delete(file);
+                Assert.False(await connection.UploadAndZipFileAsync("a.zip", server["data.bin"], null, 1));
                 Assert.Equal(new[] { "a.zip.partial" }, server.Names("a.zip"));
             }
         }
@@ -134,7 +131,7 @@ namespace RENVATIX.Tests
             {
                 byte[][] parts = { server.Put("d/x.zip.001", 300000), server.Put("d/x.zip.002", 300000), server.Put("d/x.zip.003", 1000) };
                 server.Put("d/x.zip.txt", 10);
-                string local = Directory.CreateDirectory(server["../" + Path.GetFileName(server.Dir) + "-local"]).FullName;
+                string local = Directory.CreateDirectory(server["local"]).FullName;
                 List<string> files = new List<string>();
                 List<int> progress = new List<int>();
                 connection.Progress += (s, e) => progress.Add(e.Percentage);
@@ -146,7 +143,6 @@ namespace RENVATIX.Tests
                 byte[] plain = server.Put("plain.bin", 5000);
                 connection.DownloadFile(files, "plain.bin", local + "/plain.bin");
                 Assert.Equal(plain, File.ReadAllBytes(local + "/plain.bin"));
-                Directory.Delete(local, true);
             }
         }
 
