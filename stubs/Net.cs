@@ -189,11 +189,12 @@ namespace ComponentPro.Net
         public void DownloadFile(string remotePath, string localPath)
         {
             cancel = false;
-            long length = GetFileLength(remotePath), done = 0;
+            long done = 0;
             byte[] buffer = new byte[65536];
             using (Stream source = GetDownloadStream(remotePath))
             using (FileStream target = File.Create(localPath))
             {
+                long length = source.Length;
                 int read;
                 while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
                 {
@@ -279,7 +280,8 @@ namespace ComponentPro.Net
         public override bool CanRead { get { return !upload; } }
         public override bool CanSeek { get { return !upload; } }
         public override bool CanWrite { get { return upload; } }
-        public override long Length { get { throw new NotSupportedException(); } }
+        /// <summary>A download's file length, as FluentFTP read it when opening the transfer.</summary>
+        public override long Length { get { return data.Length; } }
 
         public override long Position
         {
