@@ -275,7 +275,7 @@ namespace RENVATIX
           Position = downloadStreamPosition + offset;
           break;
         case SeekOrigin.End:
-          Position = totalLength - offset;
+          Position = totalLength + offset;
           break;
         case SeekOrigin.Begin:
         default:
@@ -349,11 +349,14 @@ namespace RENVATIX
       {
         uploadStream.Close();
       }
-      // With no subdirectory only the single unsplit file is deleted. Otherwise the whole
-      // directory is removed recursively, along with anything else in it.
+      // With no subdirectory every part written is deleted. Otherwise the whole directory is
+      // removed recursively, along with anything else in it.
       if(string.IsNullOrEmpty(ftpDir))
       {
-        ((FileSystem)ftp).Delete(ftpFileName);
+        foreach (string File in Files)
+        {
+          ((FileSystem)ftp).Delete(File);
+        }
       }
       else
       {
@@ -464,7 +467,7 @@ namespace RENVATIX
         {
           // Fills the open part only up to splitSize. Example: splitSize 100, position 80, count
           // 50 gives 20 bytes here, then the remaining 30 go into a new part.
-          int rv = (int)(splitSize - uploadStreamPosition);
+          int rv = (int)Math.Min(splitSize - uploadStreamPosition, restBoyut);
           if (rv > restBoyut)
           {
             rv = restBoyut;

@@ -304,8 +304,9 @@ namespace RENVATIX
 
         /// <summary>
         /// Connects, logs in, uploads 4 bytes under a unique name, then deletes the file and
-        /// disconnects. Cancellation is checked between steps. Cleanup errors are ignored, and an
-        /// upload error is rethrown after cleanup.
+        /// disconnects. Cancellation is checked between steps, but not before the delete, so a file
+        /// already uploaded is removed. Cleanup errors are ignored, and an upload error is rethrown
+        /// after cleanup.
         /// </summary>
         FtpProxy TestUpload(FtpProxy Proxy, CancellationToken ct)
         {
@@ -343,7 +344,6 @@ namespace RENVATIX
                         exception = e;
                     }
                 }
-                ct.ThrowIfCancellationRequested();
                 try
                 {
                     client.DeleteFile(FtpFilename);

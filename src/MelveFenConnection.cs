@@ -236,22 +236,35 @@ namespace RENVATIX
                 // count of 3 and throw.
                 if (maxIndex != splitFiles.Count) throw new Exception("File(s) missing");
                 client.Progress += client_Progress;
-                foreach (FileInfoBase i in splitFiles.Values)
+                try
                 {
-                    // Local names are recorded before each download, so the caller also sees a
-                    // part that failed midway.
-                    if (Files != null) Files.Add(newFilename + Path.GetExtension(i.FullName));
-                    client.DownloadFile(i.FullName, newFilename + Path.GetExtension(i.FullName));
-                    totalDone += i.Length;
+                    foreach (FileInfoBase i in splitFiles.Values)
+                    {
+                        // Local names are recorded before each download, so the caller also sees a
+                        // part that failed midway.
+                        if (Files != null) Files.Add(newFilename + Path.GetExtension(i.FullName));
+                        client.DownloadFile(i.FullName, newFilename + Path.GetExtension(i.FullName));
+                        totalDone += i.Length;
+                    }
                 }
-                client.Progress -= client_Progress;
+                finally
+                {
+                    client.Progress -= client_Progress;
+                }
             }
             else
             {
                 if (Files != null) Files.Add(Filename);
+                totalLength = 0;
                 client.Progress += client_Progress;
-                client.DownloadFile(FtpFilename, Filename);
-                client.Progress -= client_Progress;
+                try
+                {
+                    client.DownloadFile(FtpFilename, Filename);
+                }
+                finally
+                {
+                    client.Progress -= client_Progress;
+                }
             }
         }
 

@@ -103,6 +103,19 @@ namespace RENVATIX.Tests
                     stream.Rollback();
                 }
                 Assert.False(Directory.Exists(server["r"]));
+                using (LannezoSplitStream stream = new LannezoSplitStream(connection.Client, "", "t", MB))
+                {
+                    stream.Write(data, 0, data.Length);
+                    stream.Rollback();
+                }
+                Assert.Empty(Directory.GetFiles(server.Dir, "t.*"));
+                // Parts of 2 GB and more: a write that crosses into a new part.
+                using (LannezoSplitStream stream = connection.GetUploadSplitStream("big", 2048))
+                {
+                    for (int i = 0; i < 1366; i++) stream.Write(data, 0, data.Length);
+                    stream.Commit();
+                }
+                Assert.Equal(MB, new FileInfo(server["big/big.002"]).Length);
             }
         }
 
@@ -178,6 +191,8 @@ namespace RENVATIX.Tests
                         stream.Position = seek[0];
                         Assert.Equal(data.Skip(seek[0]).Take(seek[1]).ToArray(), Read(stream, seek[1]));
                     }
+                    stream.Seek(-10, SeekOrigin.End);
+                    Assert.Equal(data.Skip(data.Length - 10).ToArray(), Read(stream, 10));
                 }
             }
         }
