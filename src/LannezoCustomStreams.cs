@@ -468,10 +468,6 @@ namespace RENVATIX
           // Fills the open part only up to splitSize. Example: splitSize 100, position 80, count
           // 50 gives 20 bytes here, then the remaining 30 go into a new part.
           int rv = (int)Math.Min(splitSize - uploadStreamPosition, restBoyut);
-          if (rv > restBoyut)
-          {
-            rv = restBoyut;
-          }
           uploadStream.Write(buffer, sBufferAt, rv);
           restBoyut -= rv;
           sBufferAt += rv;
