@@ -73,7 +73,7 @@ namespace RENVATIX
       if(FtpFileName.EndsWith(".001") || FtpFileName.EndsWith(".0001") || FtpFileName.EndsWith(".00001"))
       {
         SearchCondition delcms = SearchCondition.Create(new string[] { Path.GetFileNameWithoutExtension(FtpFileName) + ".*" });
-        FileInfoCollection AllFileNames = ((FileSystem)ftp).ListDirectory(FtpDir, delcms);
+        FileInfoCollection AllFileNames = ftp.ListDirectory(FtpDir, delcms);
 
         SortedDictionary<int, FileInfoBase> FLFiles = new SortedDictionary<int, FileInfoBase>();
         int amountOfParts = 0;
@@ -106,7 +106,7 @@ namespace RENVATIX
       else
       {
         Files.Add(FtpFileName);
-        totalLength = ((FileSystem)ftp).GetFileLength(FtpFileName);
+        totalLength = ftp.GetFileLength(FtpFileName);
         Sizes.Add(totalLength);
       }
       downloadStreamPosition = 0;
@@ -321,7 +321,7 @@ namespace RENVATIX
       else
       {
         ftpDir = SubDir.TrimEnd(new char[] { '/' });
-        ((FileSystem)ftp).CreateDirectory(SubDir);
+        ftp.CreateDirectory(SubDir);
         ftpDir += "/";
       }
       Files.Add(ftpDir+ftpFileName);
@@ -355,12 +355,12 @@ namespace RENVATIX
       {
         foreach (string File in Files)
         {
-          ((FileSystem)ftp).Delete(File);
+          ftp.Delete(File);
         }
       }
       else
       {
-        ((FileSystem)ftp).DeleteDirectory(ftpDir, true);
+        ftp.DeleteDirectory(ftpDir, true);
       }
       
     }
@@ -377,7 +377,7 @@ namespace RENVATIX
       {
         if(File.ToLower().EndsWith(".partial"))
         {
-          ((FileSystem)ftp).Rename(File, File.Substring(0, File.Length - ".partial".Length));
+          ftp.Rename(File, File.Substring(0, File.Length - ".partial".Length));
         }
         else
         {
@@ -385,7 +385,7 @@ namespace RENVATIX
           string BaseFile = File.Substring(0, File.Length - Ext.Length);
           if(BaseFile.ToLower().EndsWith(".partial"))
           {
-            ((FileSystem)ftp).Rename(File, BaseFile.Substring(0, BaseFile.Length - ".partial".Length)+Ext);
+            ftp.Rename(File, BaseFile.Substring(0, BaseFile.Length - ".partial".Length)+Ext);
           }
         }
       }
@@ -486,18 +486,18 @@ namespace RENVATIX
               // propagates to the caller.
               try
               {
-                ((FileSystem)ftp).Rename(file, Files[0]);
+                ftp.Rename(file, Files[0]);
               }
               catch{
                 Thread.Sleep(1000);
                 try
                 {
-                  ((FileSystem)ftp).Rename(file, Files[0]);
+                  ftp.Rename(file, Files[0]);
                 }
                 catch
                 {
                   Thread.Sleep(1000);
-                  ((FileSystem)ftp).Rename(file, Files[0]);
+                  ftp.Rename(file, Files[0]);
                 }
               }
             }

@@ -8,17 +8,6 @@ using System.Text.RegularExpressions;
 
 namespace ComponentPro.IO
 {
-    /// <summary>The file operations that src/ calls through a FileSystem reference.</summary>
-    public abstract class FileSystem
-    {
-        public abstract FileInfoCollection ListDirectory(string path, SearchCondition condition);
-        public abstract long GetFileLength(string path);
-        public abstract void CreateDirectory(string path);
-        public abstract void Delete(string path);
-        public abstract void DeleteDirectory(string path, bool recursive);
-        public abstract void Rename(string path, string newPath);
-    }
-
     /// <summary>Name wildcards with * and ?; a name matches when any pattern does.</summary>
     public class SearchCondition
     {

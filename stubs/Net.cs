@@ -112,7 +112,7 @@ namespace ComponentPro.Net
         }
     }
 
-    public class Ftp : FileSystem, IDisposable
+    public class Ftp : IDisposable
     {
         static readonly Regex HttpStatusLine = new Regex(@"^HTTP/\S+\s+(\d{3})");
         FtpClient client;
@@ -236,7 +236,7 @@ namespace ComponentPro.Net
 
         public Stream GetDownloadStream(string path) { return new FtpTransferStream(client, path, false); }
 
-        public override FileInfoCollection ListDirectory(string path, SearchCondition condition)
+        public FileInfoCollection ListDirectory(string path, SearchCondition condition)
         {
             FileInfoCollection files = new FileInfoCollection();
             foreach (FtpListItem item in client.GetListing(path))
@@ -247,16 +247,16 @@ namespace ComponentPro.Net
             return files;
         }
 
-        public override long GetFileLength(string path) { return client.GetFileSize(path); }
+        public long GetFileLength(string path) { return client.GetFileSize(path); }
 
-        public override void CreateDirectory(string path) { client.CreateDirectory(path); }
+        public void CreateDirectory(string path) { client.CreateDirectory(path); }
 
-        public override void Delete(string path) { client.DeleteFile(path); }
+        public void Delete(string path) { client.DeleteFile(path); }
 
         /// <summary>FluentFTP always deletes a directory with its contents.</summary>
-        public override void DeleteDirectory(string path, bool recursive) { client.DeleteDirectory(path); }
+        public void DeleteDirectory(string path, bool recursive) { client.DeleteDirectory(path); }
 
-        public override void Rename(string path, string newPath) { client.Rename(path, newPath); }
+        public void Rename(string path, string newPath) { client.Rename(path, newPath); }
     }
 
     /// <summary>One transfer's data connection. Close reads the server's final reply; setting Position
