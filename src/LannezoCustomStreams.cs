@@ -72,8 +72,8 @@ namespace RENVATIX
       ftp = ftpConnection.Client;
       if(FtpFileName.EndsWith(".001") || FtpFileName.EndsWith(".0001") || FtpFileName.EndsWith(".00001"))
       {
-        SearchCondition delcms = SearchCondition.Create(new string[] { Path.GetFileNameWithoutExtension(FtpFileName) + ".*" });
-        FileInfoCollection AllFileNames = ftp.ListDirectory(FtpDir, delcms);
+        SearchCondition search = SearchCondition.Create(new string[] { Path.GetFileNameWithoutExtension(FtpFileName) + ".*" });
+        FileInfoCollection AllFileNames = ftp.ListDirectory(FtpDir, search);
 
         SortedDictionary<int, FileInfoBase> FLFiles = new SortedDictionary<int, FileInfoBase>();
         int amountOfParts = 0;
