@@ -234,23 +234,23 @@ namespace RENVATIX
     {
       int result = 0;
       int sBufferAt = offset;
-      int restBoyut = count;
+      int restCount = count;
       do
       {
-        int rv = downloadStream.Read(buffer, sBufferAt,restBoyut);
+        int rv = downloadStream.Read(buffer, sBufferAt,restCount);
         result += rv;
         downloadStreamPosition += rv;
-        if (rv >= restBoyut)
+        if (rv >= restCount)
         {
           return result;
         }
         else
         {
-          restBoyut -= rv;
+          restCount -= rv;
           sBufferAt += rv;
           // The next part is opened only after the current one reports end of data. A short result
           // means the last part is exhausted.
-          if (restBoyut > 0 && rv == 0)
+          if (restCount > 0 && rv == 0)
           {
             if (nr+1 < Files.Count)
             {
@@ -263,7 +263,7 @@ namespace RENVATIX
             }
           }
         }
-      } while (restBoyut > 0);
+      } while (restCount > 0);
       return result;
     }
 
@@ -461,17 +461,17 @@ namespace RENVATIX
       }
       if (splitSize > 0 && uploadStreamPosition + count > splitSize)
       {
-        int restBoyut = count;
+        int restCount = count;
         int sBufferAt = 0;
-        while (restBoyut > 0)
+        while (restCount > 0)
         {
           // Fills the open part only up to splitSize. Example: splitSize 100, position 80, count
           // 50 gives 20 bytes here, then the remaining 30 go into a new part.
-          int rv = (int)Math.Min(splitSize - uploadStreamPosition, restBoyut);
+          int rv = (int)Math.Min(splitSize - uploadStreamPosition, restCount);
           uploadStream.Write(buffer, sBufferAt, rv);
-          restBoyut -= rv;
+          restCount -= rv;
           sBufferAt += rv;
-          if (restBoyut > 0)
+          if (restCount > 0)
           {
             uploadStream.Flush();
             uploadStream.Close();
