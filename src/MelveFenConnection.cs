@@ -182,14 +182,14 @@ namespace RENVATIX
             return !abortUploadAndZipFileAsync;
         }
 
-        void AbortDownloadFileAsync()
+        void AbortDownloadFile()
         {
             client.Cancel();
         }
 
         public void DownloadFile(List<string> Files, string FtpFilename, string Filename)
         {
-            AbortActualFunktion = new AbortDelegate(AbortDownloadFileAsync);
+            AbortActualFunktion = new AbortDelegate(AbortDownloadFile);
             // A remote name ending in .001, .0001 or .00001 marks a split archive. The local
             // suffix is stripped, then each part's own number is appended, e.g. "b.zip.001"
             // becomes "b.zip", then "b.zip.002".
